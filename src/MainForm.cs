@@ -15,7 +15,7 @@ namespace PelroTec.Agent;
 /// agent session, and hosts the session panel, consent prompt, status bar and diagnostic log.
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-internal sealed class MainForm : Form
+internal sealed partial class MainForm : Form
 {
     /// <summary>
     /// This is the normal delay before reopening a session. OnEnded uses a shorter delay once.
@@ -549,6 +549,7 @@ internal sealed class MainForm : Form
             _panel.DetailsRequested += ShowDetails;
             _panel.ChatSend += async text => await SendChatAsync(text);
             _panel.Show();
+            _banner = new ShareBanner(_def.CompanyName);
         }
         // The wallpaper is hidden for the whole support session. CloseSessionUi and OnFormClosing
         // restore it.
