@@ -12,7 +12,7 @@ public sealed class StartTests
     {
         using var s = new Server();
         using var ui = new Ui(s);
-        ui.Until(() => ui.ConnectId != null);
+        ui.Ready();
         Assert.Equal(5, ui.Def.Fields.Length);
         Assert.Equal(ui.Def.Fields.Select(f => f.Label), ui.Get<List<(FieldDef Def, Control Input)>>("_inputs").Select(i => i.Def.Label));
         Assert.Matches(@"^\d{3} \d{3} \d{3}$", ui.Do(() => ui.Get<Label>("_idText").Text));
