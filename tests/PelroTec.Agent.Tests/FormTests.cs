@@ -55,12 +55,11 @@ public sealed class FormTests
 
         ui.Do(() => H.Raise(ui.Get<TableLayoutPanel>("_doneHost").Controls.OfType<LinkLabel>().Single(), "OnLinkClicked", new LinkLabelLinkClickedEventArgs(null)));
         ui.Until(() => inputs[0].Visible);
+        ui.Do(() => ui.Get<Button>("_cancel").PerformClick());
+        Assert.All(inputs, i => Assert.Equal("", ui.Do(() => i.Text)));
         Fill(ui, "Ali Can", "0532 123 45 67");
         ui.Until(() => (string)s.Room(ui.ConnectId!)["answers"]![0]!["value"]! == "Ali Can");
         Assert.Equal("1001", (string)s.Room(ui.ConnectId!)["requestNo"]!);
-
-        ui.Do(() => ui.Get<Button>("_cancel").PerformClick());
-        Assert.All(inputs, i => Assert.Equal("", ui.Do(() => i.Text)));
     }
 
     [Fact]
