@@ -54,7 +54,7 @@ app.Map("api/agent/hub", async (HttpContext ctx, string ticket) =>
     var error = room == null ? "ticket_invalid" : room.Ended ? "room_closed" : null;
     if (error != null || room == null)
     {
-        await Send(ws, new JsonObject { ["type"] = "error", ["code"] = error });
+        await new Room { Socket = ws }.Send(new JsonObject { ["type"] = "error", ["code"] = error });
         await ws.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, error, default);
         return;
     }
@@ -151,8 +151,6 @@ app.MapPost("op/rooms/{key}/drop", (string key, JsonObject body) =>
 app.MapGet("op/rooms/{key}/screen", (string key) => Find(key)?.Frame is { } jpeg ? Results.File(jpeg, "image/jpeg") : Results.NotFound());
 
 app.Run();
-
-static async Task Send(WebSocket ws, JsonNode m) => await ws.SendAsync(Encoding.UTF8.GetBytes(m.ToJsonString()), WebSocketMessageType.Text, true, default);
 
 sealed class Operator
 {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -8,6 +7,20 @@ namespace PelroTec.Agent.Tests;
 
 public sealed class FormTests
 {
+    [Fact]
+    public void Start_ShowsSettingsFieldsAndGroupedConnectionId()
+    {
+        using var s = new Server();
+        using var ui = new Ui(s);
+        ui.Ready();
+        Assert.Equal(5, ui.Def.Fields.Length);
+        Assert.Equal(ui.Def.Fields.Select(f => f.Label), ui.Inputs.Select(i => i.Def.Label));
+        Assert.Matches(@"^\d{3} \d{3} \d{3}$", ui.Do(() => ui.Get<Label>("_idText").Text));
+        Assert.Equal(ui.ConnectId, ui.Do(() => ui.Get<Label>("_idText").Text).Replace(" ", ""));
+        Assert.Equal("Bağlantı için hazır (güvenli bağlantı)", ui.Status);
+        Assert.True(ui.Do(() => ui.Get<Button>("_submit").Enabled));
+    }
+
     [Theory]
     [InlineData("Text", true, "", "Alan alanı zorunludur.")]
     [InlineData("Text", false, "", null)]
@@ -40,7 +53,7 @@ public sealed class FormTests
         using var s = new Server();
         using var ui = new Ui(s);
         ui.Ready();
-        var inputs = ui.Get<List<(FieldDef Def, Control Input)>>("_inputs").Select(i => i.Input).ToArray();
+        var inputs = ui.Inputs.Select(i => i.Input).ToArray();
         var error = ui.Get<Label>("_formError");
         bool Blocked(Control c, char ch) { var e = new KeyPressEventArgs(ch); ui.Do(() => H.Raise(c, "OnKeyPress", e)); return e.Handled; }
         Assert.Equal([false, false, true, true], new[] { Blocked(inputs[1], '('), Blocked(inputs[2], '7'), Blocked(inputs[1], 'a'), Blocked(inputs[2], ' ') });
@@ -95,7 +108,7 @@ public sealed class FormTests
     /// <summary>Fills name, phone and topic and presses submit.</summary>
     internal static void Fill(Ui ui, string name, string phone) => ui.Do(() =>
     {
-        var inputs = ui.Get<List<(FieldDef Def, Control Input)>>("_inputs");
+        var inputs = ui.Inputs;
         inputs[0].Input.Text = name;
         inputs[1].Input.Text = phone;
         ((ComboBox)inputs[3].Input).SelectedItem = "Arıza";

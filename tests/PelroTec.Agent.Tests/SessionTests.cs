@@ -139,7 +139,7 @@ public sealed class SessionTests : IDisposable
         _ui.Do(() => Panel.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text == "Desteği sonlandır").PerformClick());
         _ui.Until(() => _ui.Get<SessionPanel?>("_panel") == null && _ui.Status == "Destek oturumu sonlandırıldı.");
         Assert.True((bool)_s.Room(old)["ended"]!);
-        Assert.Equal("", _ui.Do(() => _ui.Get<System.Collections.Generic.List<(FieldDef Def, Control Input)>>("_inputs")[0].Input.Text));
+        Assert.Equal("", _ui.Do(() => _ui.Inputs[0].Input.Text));
         _ui.Ready();
         Assert.NotEqual(old, Id);
     }
