@@ -43,7 +43,7 @@ internal sealed class SessionPanel : Form
         end.Dock = DockStyle.Right;
         end.Width = 150;
         end.Click += (_, _) => EndRequested?.Invoke();
-        var details = new LinkLabel { Text = "Ayrıntılar", Dock = DockStyle.Left, AutoSize = true, LinkColor = UiKit.Muted, Padding = new Padding(0, 8, 0, 0) };
+        var details = new LinkLabel { Text = "Ayrıntılar", Dock = DockStyle.Left, AutoSize = true, LinkColor = UiKit.Muted, TextAlign = ContentAlignment.MiddleLeft };
         details.LinkClicked += (_, _) => DetailsRequested?.Invoke();
         var bottom = new Panel { Dock = DockStyle.Bottom, Height = 40, Padding = new Padding(0, 6, 0, 0) };
         bottom.Controls.Add(details);
@@ -66,7 +66,7 @@ internal sealed class SessionPanel : Form
 
     public void SetInputLocked(bool on, string? by)
     {
-        _lock.Text = "🔒 Klavye ve fare kilitlendi" + (string.IsNullOrEmpty(by) ? "" : " (" + by + ")");
+        _lock.Text = "Klavye ve fare kilitlendi" + (string.IsNullOrEmpty(by) ? "" : " (" + by + ")");
         _lock.Visible = on;
     }
 
