@@ -34,12 +34,18 @@ public sealed class SessionTests : IDisposable
     [Fact]
     public void Link_JoinsRoomOrShowsItsError()
     {
-        var link = (string)_s.Op("op/links")["link"]!;
+        var room = _s.Op("op/links");
+        using (var ui = new Ui(_s, (string)room["link"]!))
+        {
+            ui.Until(() => ui.Status == "Bağlı. Personel bağlantısı bekleniyor.");
+            _s.Op($"op/rooms/{room["ticket"]}/end", new { message = "Bitti" });
+            ui.Until(() => ui.Get<Label>("_doneText").Text == "Bitti");
+        }
         var ended = (string)_s.Op("op/links")["ticket"]!;
         _s.Op($"op/rooms/{ended}/end");
         foreach (var (l, status) in new[]
         {
-            (link, "Bağlı. Personel bağlantısı bekleniyor."), ("destek://yanlis", "Destek bağlantısı geçersiz; bağlantıyı kontrol edin."),
+            ("destek://yanlis", "Destek bağlantısı geçersiz; bağlantıyı kontrol edin."),
             (_s.Url + "join/uydurma", "Bağlantı geçersiz veya süresi dolmuş."), (_s.Url + "join/" + ended, "Destek oturumu kapanmış.")
         })
         {
