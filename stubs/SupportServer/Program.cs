@@ -117,11 +117,10 @@ app.MapPost("op/rooms/{key}/join", async (string key, JsonObject body) =>
 
 app.MapPost("op/rooms/{key}/presence", async (string key, JsonObject body) =>
 {
-    var op = Find(key)?.Ops.FirstOrDefault(o => o.Id == (string?)body["operatorId"]);
-    if (op == null) return Results.NotFound();
+    if (Find(key) is not { } room || room.Ops.FirstOrDefault(o => o.Id == (string?)body["operatorId"]) is not { } op) return Results.NotFound();
     op.Online = (bool?)body["online"] ?? op.Online;
     op.Left = (bool?)body["left"] ?? op.Left;
-    await Find(key)!.SendParticipants();
+    await room.SendParticipants();
     return Results.Ok();
 });
 

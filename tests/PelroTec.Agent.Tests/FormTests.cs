@@ -66,7 +66,7 @@ public sealed class FormTests
         ui.Until(() => ui.Get<Label>("_doneText").Text.StartsWith("Talep No: 1001") && !inputs[0].Visible);
         Assert.Equal("Arıza", (string)s.Room(ui.ConnectId!)["answers"]![2]!["value"]!);
 
-        ui.Do(() => H.Raise(ui.Get<TableLayoutPanel>("_doneHost").Controls.OfType<LinkLabel>().Single(), "OnLinkClicked", new LinkLabelLinkClickedEventArgs(null)));
+        ui.Do(() => H.Click(ui.Get<TableLayoutPanel>("_doneHost").Controls.OfType<LinkLabel>().Single()));
         ui.Until(() => inputs[0].Visible);
         ui.Do(() => ui.Get<Button>("_cancel").PerformClick());
         Assert.All(inputs, i => Assert.Equal("", ui.Do(() => i.Text)));

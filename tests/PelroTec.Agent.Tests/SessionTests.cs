@@ -70,7 +70,7 @@ public sealed class SessionTests : IDisposable
     [Fact]
     public void Sharing_SendsMonitorPictureAndStatsToDetails()
     {
-        _ui.Do(() => H.Raise(_ui.Get<LinkLabel>("_detailsLink"), "OnLinkClicked", new LinkLabelLinkClickedEventArgs(null)));
+        _ui.Do(() => H.Click(_ui.Get<LinkLabel>("_detailsLink")));
         var details = _ui.Open<DetailsForm>();
         Assert.Contains("Sunucuya bağlanıldı.", _ui.Do(() => H.F<TextBox>(details, "_log").Text));
         Assert.Equal("Bağlantı ID: " + UiKit.FormatId(Id), _ui.Do(() => H.F<Label>(details, "_header").Text));
@@ -159,7 +159,7 @@ public sealed class SessionTests : IDisposable
         _s.Op($"op/rooms/{Id}/drop", new { seconds = 8 });
         _ui.Until(() => _ui.Get<LinkLabel>("_reconnect").Visible && _ui.Status == "Bağlantı kurulamadı.");
         System.Threading.Thread.Sleep(3000);
-        _ui.Do(() => H.Raise(_ui.Get<LinkLabel>("_reconnect"), "OnLinkClicked", new LinkLabelLinkClickedEventArgs(null)));
+        _ui.Do(() => H.Click(_ui.Get<LinkLabel>("_reconnect")));
         _ui.Until(() => _ui.Status == "Bağlantı için hazır (güvenli bağlantı)");
     }
 
