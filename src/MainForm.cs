@@ -488,7 +488,7 @@ internal sealed partial class MainForm : Form
 
     private async Task SubmitAsync()
     {
-        if (_session == null) return;
+        if (_session is not { } session) return;
         var answers = new List<KeyValuePair<string, string>>();
         foreach (var (def, ctrl) in _inputs)
         {
@@ -518,10 +518,12 @@ internal sealed partial class MainForm : Form
         _submit.Text = "Gönderiliyor...";
         try
         {
-            await _session.SubmitAsync(answers);
-            _doneText.Text = "Talep No: " + _session.RequestNo + "\r\n\r\nPersonelimiz en kısa sürede bağlanacak; bağlanmadan önce onayınız sorulur. Bu pencereyi kapatmayın.";
+            await session.SubmitAsync(answers);
+            // If the session ended during the await, OnEnded has already reset the form.
+            if (session != _session) return;
+            _doneText.Text = "Talep No: " + session.RequestNo + "\r\n\r\nPersonelimiz en kısa sürede bağlanacak; bağlanmadan önce onayınız sorulur. Bu pencereyi kapatmayın.";
             ShowForm(false);
-            AppendLog("Talep gönderildi (" + _session.RequestNo + ").", LogKind.Ok);
+            AppendLog("Talep gönderildi (" + session.RequestNo + ").", LogKind.Ok);
         }
         catch (HubInvokeException ex)
         {

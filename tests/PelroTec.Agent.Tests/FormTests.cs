@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -83,6 +85,18 @@ public sealed class FormTests
         ui.Ready();
         ui.Do(() => ui.Get<Button>("_submit").PerformClick());
         ui.Until(() => ui.Get<Label>("_formError").Text == "En az bir alanı doldurun.");
+        // The session ends while the request is on its way.
+        var submit = ui.Do(() =>
+        {
+            var session = ui.Get<AgentSession>("_session");
+            ui.Inputs[0].Input.Text = "Ali Veli";
+            var task = (Task)typeof(MainForm).GetMethod("SubmitAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(ui.Form, null);
+            H.F<Action<string>>(session, "Ended")("bitti");
+            return task;
+        });
+        submit.Wait();
+        H.Until(() => s.Rooms().Count == 2);
+        ui.Ready();
         s.Op($"op/rooms/{ui.ConnectId}/drop", new { seconds = 60 });
         s.Op($"op/rooms/{ui.ConnectId}/end", new { message = "bitti" });
         Fill(ui, "Ali Veli", "");
