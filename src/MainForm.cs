@@ -162,7 +162,7 @@ internal sealed partial class MainForm : Form
         _idText.AutoSize = false;
         _idText.Dock = DockStyle.Fill;
         _idText.TextAlign = ContentAlignment.MiddleLeft;
-        _idText.Padding = new Padding(0);
+        _idText.Padding = Padding.Empty;
         _idText.BackColor = Color.White;
         _idText.AccessibleName = "Bağlantı ID";
         _copyId.Dock = DockStyle.Right;
@@ -183,7 +183,7 @@ internal sealed partial class MainForm : Form
         inner.Controls.Add(new Label
         {
             Text = "🔒 Yalnız " + _def.CompanyName + " personeli bağlanabilir",
-            Font = UiKit.F(8.75f), ForeColor = UiKit.Ok, AutoSize = true, Margin = new Padding(0, 0, 0, 0)
+            Font = UiKit.F(8.75f), ForeColor = UiKit.Ok, AutoSize = true, Margin = Padding.Empty
         });
         card.Controls.Add(inner);
 
@@ -223,8 +223,7 @@ internal sealed partial class MainForm : Form
                 var combo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, Font = UiKit.F(10.5f), AccessibleName = f.Label + (f.Required ? " (zorunlu)" : ""), Margin = new Padding(0, 0, 0, 4) };
                 // Optional selects get an empty first item so the user can choose nothing.
                 if (!f.Required) combo.Items.Add("");
-                // Select fields must carry Options; the null-forgiving operator would throw
-                // otherwise.
+                // Select fields must carry Options; the loop throws on a missing list.
                 foreach (var o in f.Options!) combo.Items.Add(o);
                 _formHost.Controls.Add(lbl);
                 _formHost.Controls.Add(combo);
@@ -245,7 +244,7 @@ internal sealed partial class MainForm : Form
                 input.KeyPress += (_, e) => { if (!char.IsControl(e.KeyChar) && !char.IsAsciiDigit(e.KeyChar)) e.Handled = true; };
             }
             // Multiline inputs get a 64-pixel box and single-line ones a 40-pixel box.
-            var wrap = RoundPanel.Wrap(input, Color.FromArgb(248, 250, 252), Color.FromArgb(223, 228, 236), input.Multiline ? 64 : 40,
+            var wrap = RoundPanel.Wrap(input, Color.FromArgb(248, 250, 252), UiKit.CardLine, input.Multiline ? 64 : 40,
                 input.Multiline ? new Padding(10, 7, 6, 6) : new Padding(12, 0, 10, 0));
             wrap.Dock = DockStyle.Fill;
             wrap.Margin = new Padding(0, 0, 0, 4);
