@@ -57,7 +57,7 @@ public sealed class FormTests
         ui.Ready();
         var inputs = ui.Inputs.Select(i => i.Input).ToArray();
         var error = ui.Get<Label>("_formError");
-        bool Blocked(Control c, char ch) { var e = new KeyPressEventArgs(ch); ui.Do(() => H.Raise(c, "OnKeyPress", e)); return e.Handled; }
+        bool Blocked(Control c, char ch) { var e = new KeyPressEventArgs(ch); ui.Do(() => Helpers.Raise(c, "OnKeyPress", e)); return e.Handled; }
         Assert.Equal([false, false, true, true], new[] { Blocked(inputs[1], '('), Blocked(inputs[2], '7'), Blocked(inputs[1], 'a'), Blocked(inputs[2], ' ') });
 
         ui.Do(() => ui.Get<Button>("_submit").PerformClick());
@@ -68,7 +68,7 @@ public sealed class FormTests
         ui.Until(() => ui.Get<Label>("_doneText").Text.StartsWith("Talep No: 1001") && !inputs[0].Visible);
         Assert.Equal("Arıza", (string)s.Room(ui.ConnectId!)["answers"]![2]!["value"]!);
 
-        ui.Do(() => H.Click(ui.Get<TableLayoutPanel>("_doneHost").Controls.OfType<LinkLabel>().Single()));
+        ui.Do(() => Helpers.Click(ui.Get<TableLayoutPanel>("_doneHost").Controls.OfType<LinkLabel>().Single()));
         ui.Until(() => inputs[0].Visible);
         ui.Do(() => ui.Get<Button>("_cancel").PerformClick());
         Assert.All(inputs, i => Assert.Equal("", ui.Do(() => i.Text)));
@@ -91,11 +91,11 @@ public sealed class FormTests
             var session = ui.Get<AgentSession>("_session");
             ui.Inputs[0].Input.Text = "Ali Veli";
             var task = (Task)typeof(MainForm).GetMethod("SubmitAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(ui.Form, null);
-            H.F<Action<string>>(session, "Ended")("bitti");
+            Helpers.Field<Action<string>>(session, "Ended")("bitti");
             return task;
         });
         submit.Wait();
-        H.Until(() => s.Rooms().Count == 2);
+        Helpers.Until(() => s.Rooms().Count == 2);
         ui.Ready();
         s.Op($"op/rooms/{ui.ConnectId}/drop", new { seconds = 60 });
         s.Op($"op/rooms/{ui.ConnectId}/end", new { message = "bitti" });

@@ -21,7 +21,7 @@ public sealed class SessionTests : IDisposable
 
     private string Id => _ui.ConnectId!;
     private SessionPanel Panel => _ui.Get<SessionPanel>("_panel");
-    private T P<T>(string field) => H.F<T>(Panel, field);
+    private T PanelField<T>(string field) => Helpers.Field<T>(Panel, field);
 
     private void Approve()
     {
@@ -62,7 +62,7 @@ public sealed class SessionTests : IDisposable
         var text = _ui.Consent(_s, false);
         Assert.Contains("Ayşe (Destek Uzmanı)", text);
         Assert.Contains("Talep No: 1001", text);
-        H.Until(() => _s.Room(Id)["operators"]![0]!["state"]!.ToString() == "denied");
+        Helpers.Until(() => _s.Room(Id)["operators"]![0]!["state"]!.ToString() == "denied");
         Assert.Null(_ui.Get<SessionPanel?>("_panel"));
         Approve();
     }
@@ -70,12 +70,12 @@ public sealed class SessionTests : IDisposable
     [Fact]
     public void Sharing_SendsMonitorPictureAndStatsToDetails()
     {
-        _ui.Do(() => H.Click(_ui.Get<LinkLabel>("_detailsLink")));
+        _ui.Do(() => Helpers.Click(_ui.Get<LinkLabel>("_detailsLink")));
         var details = _ui.Open<DetailsForm>();
-        Assert.Contains("Sunucuya bağlanıldı.", _ui.Do(() => H.F<TextBox>(details, "_log").Text));
-        Assert.Equal("Bağlantı ID: " + UiKit.FormatId(Id), _ui.Do(() => H.F<Label>(details, "_header").Text));
+        Assert.Contains("Sunucuya bağlanıldı.", _ui.Do(() => Helpers.Field<TextBox>(details, "_log").Text));
+        Assert.Equal("Bağlantı ID: " + UiKit.FormatId(Id), _ui.Do(() => Helpers.Field<Label>(details, "_header").Text));
         Approve();
-        _ui.Until(() => H.F<Label>(details, "_stats").Text.Contains(" kare · "), 10);
+        _ui.Until(() => Helpers.Field<Label>(details, "_stats").Text.Contains(" kare · "), 10);
         var jpeg = new HttpClient().GetByteArrayAsync($"{_s.Url}op/rooms/{Id}/screen").Result;
         Assert.Equal([0xFF, 0xD8], jpeg.Take(2));
     }
@@ -85,10 +85,10 @@ public sealed class SessionTests : IDisposable
     {
         Approve();
         Send(new { type = "chat", from = "Ayşe", text = "Merhaba" });
-        _ui.Until(() => P<TextBox>("_chat").Text.Contains("Ayşe: Merhaba"));
-        _ui.Do(() => { P<TextBox>("_input").Text = "Selam"; P<TextBox>("_input").Parent.Controls.OfType<Button>().Single().PerformClick(); });
-        Assert.Contains("Siz: Selam", _ui.Do(() => P<TextBox>("_chat").Text));
-        H.Until(() => _s.Room(Id)["chat"]!.Any(c => (string?)c == "Selam"));
+        _ui.Until(() => PanelField<TextBox>("_chat").Text.Contains("Ayşe: Merhaba"));
+        _ui.Do(() => { PanelField<TextBox>("_input").Text = "Selam"; PanelField<TextBox>("_input").Parent.Controls.OfType<Button>().Single().PerformClick(); });
+        Assert.Contains("Siz: Selam", _ui.Do(() => PanelField<TextBox>("_chat").Text));
+        Helpers.Until(() => _s.Room(Id)["chat"]!.Any(c => (string?)c == "Selam"));
     }
 
     [Fact]
@@ -102,11 +102,11 @@ public sealed class SessionTests : IDisposable
         _ui.Until(() => File.Exists(dropped) && Clipboard.ContainsFileDropList() && Clipboard.GetFileDropList()[0] == dropped);
         Assert.Empty(_s.Room(Id)["files"]!);
         _ui.Do(() => Clipboard.SetText("buradan"));
-        H.Until(() => _s.Room(Id)["clipboard"]!.Any(c => (string?)c == "buradan"));
+        Helpers.Until(() => _s.Room(Id)["clipboard"]!.Any(c => (string?)c == "buradan"));
         var file = Path.GetTempFileName();
         File.WriteAllBytes(file, new byte[5]);
         _ui.Do(() => Clipboard.SetFileDropList([file]));
-        H.Until(() => _s.Room(Id)["files"]!.Any(f => (string?)f["name"] == Path.GetFileName(file) && (int)f["size"]! == 5));
+        Helpers.Until(() => _s.Room(Id)["files"]!.Any(f => (string?)f["name"] == Path.GetFileName(file) && (int)f["size"]! == 5));
     }
 
     [Fact]
@@ -114,9 +114,9 @@ public sealed class SessionTests : IDisposable
     {
         Approve();
         var op = (string)_s.Room(Id)["operators"]![0]!["id"]!;
-        _ui.Until(() => P<Label>("_operators").Text == "● Ayşe - Destek Uzmanı");
+        _ui.Until(() => PanelField<Label>("_operators").Text == "● Ayşe - Destek Uzmanı");
         _s.Op($"op/rooms/{Id}/presence", new { operatorId = op, online = false });
-        _ui.Until(() => !_ui.Get<ShareBanner>("_banner").Visible && P<Label>("_operators").Text.StartsWith("○"));
+        _ui.Until(() => !_ui.Get<ShareBanner>("_banner").Visible && PanelField<Label>("_operators").Text.StartsWith("○"));
         _s.Op($"op/rooms/{Id}/presence", new { operatorId = op, online = true });
         _ui.Until(() => _ui.Get<ShareBanner>("_banner").Visible);
         _s.Op($"op/rooms/{Id}/presence", new { operatorId = op, left = true });
@@ -131,9 +131,9 @@ public sealed class SessionTests : IDisposable
     {
         Approve();
         Send(new { type = "inputBlock", on = true, by = "Ayşe" });
-        _ui.Until(() => P<Label>("_lock").Visible && P<Label>("_lock").Text.Contains("Ayşe"));
+        _ui.Until(() => PanelField<Label>("_lock").Visible && PanelField<Label>("_lock").Text.Contains("Ayşe"));
         Send(new { type = "inputBlock", on = false });
-        _ui.Until(() => !P<Label>("_lock").Visible);
+        _ui.Until(() => !PanelField<Label>("_lock").Visible);
     }
 
     [Fact]
@@ -159,7 +159,7 @@ public sealed class SessionTests : IDisposable
         _s.Op($"op/rooms/{Id}/drop", new { seconds = 8 });
         _ui.Until(() => _ui.Get<LinkLabel>("_reconnect").Visible && _ui.Status == "Bağlantı kurulamadı.");
         System.Threading.Thread.Sleep(3000);
-        _ui.Do(() => H.Click(_ui.Get<LinkLabel>("_reconnect")));
+        _ui.Do(() => Helpers.Click(_ui.Get<LinkLabel>("_reconnect")));
         _ui.Until(() => _ui.Status == "Bağlantı için hazır (güvenli bağlantı)");
     }
 
